@@ -1,0 +1,10 @@
+namespace Alumni
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}
