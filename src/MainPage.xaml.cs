@@ -149,7 +149,7 @@ namespace Alumni
         private static async Task<DataTable> GetDataTableAsync(string sql, params SqlParameter[] parameters)
         {
             var dt = new DataTable();
-            string connectionString =
+            string connectionString = Environment.GetEnvironmentVariable("ALUMNI_CONNECTION_STRING") ??
                 "Server=YOUR_SERVER;" +
                 "Database=YOUR_DATABASE;" +
                 "User Id=YOUR_USER;" +
