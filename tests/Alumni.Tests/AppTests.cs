@@ -45,22 +45,21 @@ public class AppTests
         }, 10000));
     }
 
-    private string Login(string memberId, bool administrator)
+    private void Login(string memberId, bool administrator)
     {
         var port = Database();
         Serve(port);
         var token = Start().Split("token=")[1];
         Sql("INSERT INTO user_logged VALUES ($0, $1, $2)", token, memberId, administrator);
-        return token;
     }
 
-    private void Sql(string sql, params object?[] values)
+    private void Sql(string sql, params object[] values)
     {
         using var connection = new SqliteConnection("Data Source=" + db);
         connection.Open();
         using var command = new SqliteCommand(sql, connection);
         for (var i = 0; i < values.Length; i++)
-            command.Parameters.AddWithValue("$" + i, values[i] ?? DBNull.Value);
+            command.Parameters.AddWithValue("$" + i, values[i]);
         command.ExecuteNonQuery();
     }
 
