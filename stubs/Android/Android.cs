@@ -89,10 +89,7 @@ namespace AndroidX.Core.Content
 {
     public static class ContextCompat
     {
-        public static readonly HashSet<string> Granted = new();
-
-        public static Permission CheckSelfPermission(Context context, string permission) =>
-            Granted.Contains(permission) ? Permission.Granted : Permission.Denied;
+        public static Permission CheckSelfPermission(Context context, string permission) => Permission.Denied;
     }
 }
 

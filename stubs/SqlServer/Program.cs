@@ -37,7 +37,6 @@ async Task Serve(TcpClient client)
         {
             var (type, data) = await Receive(stream);
             var reply = new BinaryWriter(new MemoryStream(), Encoding.Unicode);
-            var request = new BinaryReader(new MemoryStream(data), Encoding.Unicode);
             if (type == 0x12)
                 reply.Write(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 0x02 });
             else if (type == 0x10)
@@ -50,9 +49,10 @@ async Task Serve(TcpClient client)
                 Done(reply, 0, 0);
             }
             else if (type == 0x01)
-                Run(reply, connection, Encoding.Unicode.GetString(data, BitConverter.ToInt32(data), data.Length - BitConverter.ToInt32(data)), []);
+                Run(reply, connection, Encoding.Unicode.GetString(data.AsSpan(BitConverter.ToInt32(data))), []);
             else if (type == 0x03)
             {
+                var request = new BinaryReader(new MemoryStream(data), Encoding.Unicode);
                 request.BaseStream.Position = request.ReadInt32() + 6;
                 var values = new List<(string Name, string? Value)>();
                 while (request.BaseStream.Position < data.Length)
