@@ -90,8 +90,7 @@ namespace Alumni
                                 }
                             }
                         }
-
-                        if (!string.IsNullOrEmpty(MemberID))
+                        else if (!string.IsNullOrEmpty(MemberID))
                         {
                             // 3) Query the member's unviewed messages and notify about each one.
                             var dsMessages = await GetDataTableAsync("SELECT * FROM vwmessages WHERE memberid = @memberid AND msg_view = 0", new SqlParameter("@memberid", MemberID));
@@ -103,11 +102,15 @@ namespace Alumni
                                     foreach (DataRow row in dsMessages.Rows)
                                     {
                                         // Show notification for each message
-                                        int notificationId = new Random().Next(201, 300);
+                                        int notificationId = 200 + row.Field<int>("id");
                                         ShowNotification(row.Field<string>("message") ?? "New message", "From " + row.Field<string>("membername"), notificationId);
                                     }
                                 }
                                 return;
+                            }
+                            else if (dsMessages != null)
+                            {
+                                msgCntr = 0;
                             }
                         }
                     }

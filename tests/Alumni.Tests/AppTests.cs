@@ -92,15 +92,19 @@ public class AppTests
     }
 
     [Fact]
-    public void MemberGetsOneNoticePerUnviewedMessage()
+    public void MemberGetsOneNoticePerUnviewedMessageOnceEvenWhenCountRepeats()
     {
-        var output = new StringWriter();
-        Console.SetOut(output);
         Login("M2", false);
         Sql("INSERT INTO messages (memberid, membername, message, msg_view) VALUES ('M3', 'Cy', 'Not yours', 0), ('M2', 'Dee', 'Seen', 1), ('M2', 'Ann', 'Hello', 0), ('M2', 'Ben', NULL, 0)");
-        Assert.True(Until(() => output.ToString().Contains("Alumni | Hello | From Ann") && output.ToString().Contains("Alumni | New message | From Ben"), 10));
-        Assert.DoesNotContain("Not yours", output.ToString());
-        Assert.DoesNotContain("Seen", output.ToString());
+        Assert.True(Until(() => Tray.Shown.Count == 2, 10));
+        Assert.Equal(["Hello | From Ann", "New message | From Ben"], Tray.Shown.Values.Select(r => r.Description + " | " + r.Subtitle).Order());
+        Sql("INSERT INTO messages (memberid, membername, message) VALUES ('M2', 'Cy', 'More')");
+        Assert.True(Until(() => Tray.Shown.Values.Any(r => r.Description == "More"), 20));
+        Assert.Equal(3, Tray.Shown.Count);
+        Sql("UPDATE messages SET msg_view = 1");
+        Thread.Sleep(17000);
+        Sql("INSERT INTO messages (memberid, membername, message) VALUES ('M2', 'Di', 'A'), ('M2', 'Di', 'B'), ('M2', 'Di', 'C')");
+        Assert.True(Until(() => Tray.Shown.Count == 6, 20));
     }
 
     [Fact]
