@@ -1,4 +1,5 @@
 using Plugin.LocalNotification;
+using Plugin.LocalNotification.EventArgs;
 using System.Data;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -38,10 +39,10 @@ namespace Alumni
             }
         }
 
-        private void Current_NotificationActionTapped(Plugin.LocalNotification.EventArgs.NotificationActionEventArgs e)
+        private void Current_NotificationActionTapped(NotificationActionEventArgs e)
         {
             int id = e.ActionId;
-            if (id == 1000000 || id == 2000000)
+            if (id == NotificationActionEventArgs.DismissedActionId || id == NotificationActionEventArgs.TapActionId)
             {
                 // Cancel the notification
                 LocalNotificationCenter.Current.Cancel(e.Request.NotificationId);

@@ -27,9 +27,9 @@ namespace Plugin.LocalNotification
                     Console.WriteLine($"Notification {id} cancelled");
         }
 
-        public void Tap(int id) => Raise(id, 2000000);
+        public void Tap(int id) => Raise(id, NotificationActionEventArgs.TapActionId);
 
-        public void Dismiss(int id) => Raise(id, 1000000);
+        public void Dismiss(int id) => Raise(id, NotificationActionEventArgs.DismissedActionId);
 
         private void Raise(int id, int actionId)
         {
@@ -71,6 +71,9 @@ namespace Plugin.LocalNotification.EventArgs
 {
     public class NotificationActionEventArgs
     {
+        public const int DismissedActionId = 1000000;
+        public const int TapActionId = 2000000;
+
         public int ActionId { get; set; }
         public NotificationRequest Request { get; set; } = new();
     }
