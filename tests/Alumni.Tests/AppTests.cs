@@ -39,10 +39,10 @@ public class AppTests
     private void Serve(int port)
     {
         Task.Run(() => Assembly.Load("SqlServer").EntryPoint!.Invoke(null, [new[] { port.ToString(), db }]));
-        Assert.True(SpinWait.SpinUntil(() =>
+        Assert.True(Until(() =>
         {
             try { new TcpClient("127.0.0.1", port).Dispose(); return true; } catch (SocketException) { return false; }
-        }, 10000));
+        }, 10));
     }
 
     private void Login(string memberId, bool administrator)
